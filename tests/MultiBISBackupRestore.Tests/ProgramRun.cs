@@ -10,7 +10,7 @@ namespace MultiBISBackupRestore.Tests
     /// </summary>
     internal sealed class ProgramRun : IDisposable
     {
-        public readonly string Folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        private readonly string Folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 
         // Where the log lands: this folder stands in for the log folder on drive C:, which Mono does not map.
         public const string LogFile = "c:/S3k_Logging/RemoteSitesConnectorConfigurator/MultiBISBackupRestore.log";
