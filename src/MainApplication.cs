@@ -50,8 +50,6 @@ namespace MultiBISBackupRestore
                     }
                 }
 
-                // Only the archive path is checked; an empty installation path from the registry
-                // is not detected here.
                 if (string.IsNullOrEmpty(strArchiveDestinationPath))
                 {
                     handleError(null, "Error Backup Multi BIS: Backup or Restore path is empty.");
@@ -59,6 +57,12 @@ namespace MultiBISBackupRestore
                 }
 
                 string strInstallationPath = getRegistryValue("SOFTWARE\\Security Systems\\Platform\\", "InstallationPath");
+                if (string.IsNullOrEmpty(strInstallationPath))
+                {
+                    handleError(null, "Error Backup Multi BIS: Installation path is empty.");
+                    return;
+                }
+
                 // Both base paths are joined by plain concatenation, so they must not end in a
                 // backslash or the result gets a doubled separator.
                 string strRemoteSitesConnectorRelativeDirectory = "\\Connections\\RemoteSitesConnector\\";
@@ -237,8 +241,7 @@ namespace MultiBISBackupRestore
             {
                 reg = Registry.LocalMachine.OpenSubKey(subkey);
                 // A missing key or value makes this throw, which the catch swallows, so the result
-                // is an empty string and the tool then works with paths relative to the current
-                // drive root.
+                // is an empty string, which the caller reports as an empty installation path.
                 iPath = reg.GetValue(regValue).ToString();
 
             }
