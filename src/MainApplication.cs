@@ -16,6 +16,7 @@ namespace MultiBISBackupRestore
         /// </summary>
         private static bool _messageBox = false;
         private static bool _isLogDisabled;
+        private static bool _isLogStarted;
 
 
 
@@ -206,8 +207,8 @@ namespace MultiBISBackupRestore
 
             if (!IsLogDisabled)
             {
-                // Each call deletes and recreates the log, so only the last error of a run is
-                // kept; every failed copy overwrites the entry written before it.
+                // The first call of a run replaces the log of the run before; each call then adds
+                // its entry, so every error of a run is kept.
                 string sLogPath = "c:\\S3k_Logging\\RemoteSitesConnectorConfigurator\\";
                 string sLogFile = "c:\\S3k_Logging\\RemoteSitesConnectorConfigurator\\MultiBISBackupRestore.log";
 
@@ -216,10 +217,11 @@ namespace MultiBISBackupRestore
                     Directory.CreateDirectory(sLogPath);
 
                 // Delete old log file 
-                if (File.Exists(sLogFile)) File.Delete(sLogFile);
+                if (!_isLogStarted && File.Exists(sLogFile)) File.Delete(sLogFile);
 
                 // Write in the log
-                TextWriter tw = File.CreateText(sLogFile);
+                TextWriter tw = new StreamWriter(sLogFile, _isLogStarted);
+                _isLogStarted = true;
                 tw.WriteLine(DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + "\t" + message + "\t" + exMessage);
                 tw.Close();
             }

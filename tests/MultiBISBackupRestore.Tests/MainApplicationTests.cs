@@ -53,7 +53,7 @@ namespace MultiBISBackupRestore.Tests
         {
             run.Run("-c:backup");
 
-            // Had the run gone on, a missing file would have overwritten this entry.
+            // Had the run gone on, each missing file would have been logged too.
             string log = run.Read(ProgramRun.LogFile);
             Assert.Contains("Error Backup Multi BIS: Backup or Restore path is empty.", log);
             Assert.DoesNotContain("File not found", log);
