@@ -71,7 +71,7 @@ namespace MultiBISBackupRestore
                 string strBISClientProxyWcfServerRelativeDirectory = "\\Platform\\BisClientProxyWcfServer\\";
 
                 // Any value other than "backup" or "restore", in any case, including a missing -c:
-                // argument, ends the run without copying or logging.
+                // argument, is logged and ends the run without copying.
                 switch (strIsBackup.ToLower())
                 {
                     case "backup":
@@ -90,6 +90,7 @@ namespace MultiBISBackupRestore
                         break;
 
                     default:
+                        handleError(null, "Error Backup Multi BIS: Backup or Restore command is missing or unknown.");
                         break;
                 }
 

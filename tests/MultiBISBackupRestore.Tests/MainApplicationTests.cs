@@ -106,14 +106,14 @@ namespace MultiBISBackupRestore.Tests
         }
 
         [Fact]
-        public void TheCommandIsMatchedInAnyCaseAndAnUnknownOneDoesNothing()
+        public void TheCommandIsMatchedInAnyCaseAndAnUnknownOneIsLoggedAndCopiesNothing()
         {
             run.Write("installation/" + Files[6], "reports");
 
             run.Run("-p:<archive> -c:copy");
 
             Assert.Null(run.Read("archive/" + Files[6]));
-            Assert.Null(run.Read(ProgramRun.LogFile));
+            Assert.Contains("Backup or Restore command is missing or unknown.", run.Read(ProgramRun.LogFile));
 
             run.Run("-p:<archive> -c:Backup");
 
