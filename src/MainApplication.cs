@@ -16,6 +16,7 @@ namespace MultiBISBackupRestore
         /// </summary>
         private static bool _messageBox = false;
         private static bool _isLogDisabled;
+        private static bool _isLogDisabledSet;
         private static bool _isLogStarted;
 
 
@@ -301,8 +302,11 @@ namespace MultiBISBackupRestore
         {
             get
             {
-                // The property reads the registry on every access, so a value set through the
-                // setter is overwritten at the next read and has no lasting effect.
+                // Until a value is set through the setter, the property reads the registry on
+                // every access.
+                if (_isLogDisabledSet)
+                    return _isLogDisabled;
+
                 _isLogDisabled = false;
                 try
                 {
@@ -330,6 +334,7 @@ namespace MultiBISBackupRestore
             set
             {
                 _isLogDisabled = value;
+                _isLogDisabledSet = true;
             }
         }
 
