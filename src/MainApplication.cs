@@ -312,15 +312,15 @@ namespace MultiBISBackupRestore
                 {
                     string regkey = REGISTRY_SUB_KEY_ITSEC;
                     string sKeyName = "LogDisabled";
-                    using (RegistryKey ito3G3Key = Registry.LocalMachine.OpenSubKey(regkey))
+                    using (RegistryKey itSecKey = Registry.LocalMachine.OpenSubKey(regkey))
                     {
                         bool logDisable;
-                        if (ito3G3Key != null && ito3G3Key.GetValue(sKeyName) != null)
+                        if (itSecKey != null && itSecKey.GetValue(sKeyName) != null)
                         {
                             // The value only counts if it parses as "True" or "False" in any case;
                             // a missing key, an unparsable value such as 1, or a registry error
                             // leaves logging enabled.
-                            if (Boolean.TryParse(Convert.ToString(ito3G3Key.GetValue(sKeyName)), out logDisable))
+                            if (Boolean.TryParse(Convert.ToString(itSecKey.GetValue(sKeyName)), out logDisable))
                                 _isLogDisabled = logDisable;
                         }
                     }
