@@ -34,7 +34,7 @@ namespace MultiBISBackupRestore
             try
             {
                 string strArchiveDestinationPath = "";
-                string strIsBackup = "";
+                string strCommand = "";
 
                 for (int i = 0; i < argv.Length; i++)
                 {
@@ -48,7 +48,7 @@ namespace MultiBISBackupRestore
 
                     if (argv[i].IndexOf("-c:") != -1)
                     {
-                        strIsBackup = argv[i].Replace("-c:", "");
+                        strCommand = argv[i].Replace("-c:", "");
                     }
                 }
 
@@ -73,7 +73,7 @@ namespace MultiBISBackupRestore
 
                 // Any value other than "backup" or "restore", in any case, including a missing -c:
                 // argument, is logged and ends the run without copying.
-                switch (strIsBackup.ToLower())
+                switch (strCommand.ToLower())
                 {
                     case "backup":
                         CopyRemoteSitesConnectorFiles(strInstallationPath + strRemoteSitesConnectorRelativeDirectory, strArchiveDestinationPath + strRemoteSitesConnectorRelativeDirectory);
