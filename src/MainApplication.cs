@@ -164,12 +164,9 @@ namespace MultiBISBackupRestore
             string strFileCopy = "";
             try
             {
-                string sourcePathLocal = sourcePath;
-                string destinationPathLocal = destinationPath;
-
                 // Distributed Reports Server
                 strFileCopy = "DistributedReports.config";
-                copyFile(sourcePathLocal, destinationPathLocal, strFileCopy);
+                copyFile(sourcePath, destinationPath, strFileCopy);
             }
             catch (Exception ex)
             {
@@ -183,12 +180,9 @@ namespace MultiBISBackupRestore
             string strFileCopy = "";
             try
             {
-                string sourcePathLocal = sourcePath;
-                string destinationPathLocal = destinationPath;
-
                 // Bis Client Proxy WCF Server
                 strFileCopy = "BisClientProxyWcfServer.exe.config";
-                copyFile(sourcePathLocal, destinationPathLocal, strFileCopy);
+                copyFile(sourcePath, destinationPath, strFileCopy);
             }
             catch (Exception ex)
             {
@@ -310,9 +304,8 @@ namespace MultiBISBackupRestore
                 _isLogDisabled = false;
                 try
                 {
-                    string regkey = REGISTRY_SUB_KEY_ITSEC;
                     string sKeyName = "LogDisabled";
-                    using (RegistryKey itSecKey = Registry.LocalMachine.OpenSubKey(regkey))
+                    using (RegistryKey itSecKey = Registry.LocalMachine.OpenSubKey(REGISTRY_SUB_KEY_ITSEC))
                     {
                         bool logDisable;
                         if (itSecKey != null && itSecKey.GetValue(sKeyName) != null)
